@@ -140,6 +140,19 @@ namespace InstallerAction
             }
         }
 
+        public void EnableFirewallInBound()
+        {
+            try
+            {
+                INetFwPolicy2 firewallPolicy2 = (INetFwPolicy2)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
+                firewallPolicy2.Rules.Item(appName).Enabled = true;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Error in enabling firewall rule");
+            }
+        }
+
 
         public void AllowEdgeLoopback()
         {

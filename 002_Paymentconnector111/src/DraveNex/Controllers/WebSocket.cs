@@ -1,5 +1,4 @@
 using Baxi.NewtonSoft.Json;
-using Baxi.NewtonSoft.Json.Linq;
 using log4net;
 using DraveNex.Models;
 using DraveNex.Resources;
