@@ -24,6 +24,12 @@ namespace Tests
             Connector.OnViewBrowserConnect = text => Connected.Add(text);
             Connector.OnViewBrowserDisconnect = text => Disconnected.Set();
             Connector.WebSocket.Start();
+
+            // the server checks each send with a ping answered within a second, which the first browser
+            // of a process may miss under Mono while all is compiled: one browser comes and goes first
+            new Browser(Disconnected).Dispose();
+            Connected.Take();
+            Connector.PaymentDevice.Close();
         }
 
         public void Dispose()
@@ -90,8 +96,16 @@ namespace Tests
         private Browser Connect()
         {
             Browser browser = new Browser(fixture.Disconnected);
-            browser.Next("transaction");
-            browser.Next("device");
+            try
+            {
+                browser.Next("transaction");
+                browser.Next("device");
+            }
+            catch
+            {
+                browser.Dispose();
+                throw;
+            }
             return browser;
         }
 

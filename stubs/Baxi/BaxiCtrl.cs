@@ -140,9 +140,9 @@ namespace BBS.BAXI
         {
             if (!open) return Reject();
             aborted.Reset();
-            Task.Run(() =>
+            ThreadPool.RegisterWaitForSingleObject(aborted, (state, timedOut) =>
             {
-                if (aborted.WaitOne(1000))
+                if (!timedOut)
                 {
                     OnLocalMode?.Invoke(this, new LocalModeEventArgs { Result = 2, ResponseCode = "Q5", RejectionReason = "Aborted" });
                     return;
@@ -150,7 +150,7 @@ namespace BBS.BAXI
                 string stanAuth = Interlocked.Increment(ref stan).ToString();
                 Print("Type " + (char)args.Type1 + " Amount " + args.Amount1 + " Ref " + stanAuth);
                 OnLocalMode?.Invoke(this, new LocalModeEventArgs { Result = 0, TotalAmount = args.Amount1, StanAuth = stanAuth });
-            });
+            }, null, 1000, true);
             return Accept();
         }
 
