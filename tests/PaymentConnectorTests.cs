@@ -28,7 +28,7 @@ namespace Tests
             // the server checks each send with a ping answered within a second, which the first browser
             // of a process may miss under Mono while all is compiled: one browser comes and goes first
             new Browser(Disconnected).Dispose();
-            Connected.Take();
+            Connected.TryTake(out string warmUp, 5000);
             Connector.PaymentDevice.Close();
         }
 
