@@ -150,7 +150,7 @@ namespace DraveNex.Controllers
         {
             dynamic parameters = new ExpandoObject();
             parameters.deviceName = PaymentDevice.GetDeviceName();
-            parameters.deviceData = global::Baxi.NewtonSoft.Json.JsonConvert.SerializeObject(data);
+            parameters.deviceData = Newtonsoft.Json.JsonConvert.SerializeObject(data);
             this.WebSocket.Send("save", "", true, parameters);
         }
 

@@ -1,4 +1,4 @@
-using Baxi.NewtonSoft.Json;
+using Newtonsoft.Json;
 using log4net;
 using DraveNex.Models;
 using DraveNex.Resources;

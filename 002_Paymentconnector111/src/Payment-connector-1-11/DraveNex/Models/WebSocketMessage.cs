@@ -1,4 +1,4 @@
-using Baxi.NewtonSoft.Json;
+using Newtonsoft.Json;
 
 namespace DraveNex.Models
 {
