@@ -9,8 +9,6 @@ using BBS.BAXI;
 using System.IO;
 using System.Dynamic;
 using System.Reflection;
-using System.Runtime.CompilerServices;
-using Microsoft.CSharp.RuntimeBinder;
 
 namespace DraveNex.Controllers
 {
@@ -45,7 +43,7 @@ namespace DraveNex.Controllers
             set { _BaxiCtrl = value; }
         }
 
-        static readonly char ASCII_REPORT_SEPARATOR = Convert.ToChar(0x1E);
+        static readonly char ASCII_RECORD_SEPARATOR = Convert.ToChar(0x1E);
         static readonly char ASCII_UNIT_SEPARATOR = Convert.ToChar(0x1F);
 
         private BaxiSettings _Settings;
@@ -345,7 +343,7 @@ namespace DraveNex.Controllers
         {
             SendTldArgs data = new SendTldArgs();
             data.TldType = "CMD";
-            data.TldField = Encoding.ASCII.GetBytes("1014" + ASCII_UNIT_SEPARATOR + "0002" + ASCII_UNIT_SEPARATOR + langID + ASCII_REPORT_SEPARATOR);
+            data.TldField = Encoding.ASCII.GetBytes("1014" + ASCII_UNIT_SEPARATOR + "0002" + ASCII_UNIT_SEPARATOR + langID + ASCII_RECORD_SEPARATOR);
 
             CheckMethodRejected(BaxiCtrl.SendTLD(data));
         }

@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-using Microsoft.CSharp.RuntimeBinder;
 using log4net;
 using DraveNex.Models;
 using System.Dynamic;

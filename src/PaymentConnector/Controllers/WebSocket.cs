@@ -8,7 +8,6 @@ using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using WebSocketSharp;
 using WebSocketSharp.Server;
-using static DraveNex.Controllers.WebSocket;
 
 namespace DraveNex.Controllers
 {
