@@ -56,7 +56,7 @@ namespace Tests
 
         public JObject Next(string action)
         {
-            Assert.True(received.TryTake(out JObject message, 5000), "no message, expected " + action);
+            Assert.True(received.TryTake(out JObject message, 10000), "no message, expected " + action);
             Assert.Equal(action, (string)message["action"]);
             return message;
         }

@@ -1,7 +1,7 @@
 // Stand-in for BBS.BAXI.BaxiCtrl of the Nets BAXI .NET library and the card terminal behind it
 // (served by no registry; a device). Only the members that DraveNex.Controllers.Baxi uses.
 // Closed, every call is refused. Open, calls are accepted and the terminal answers afterwards on
-// another thread: a transfer after about a second (rejected when aborted first), an administration shortly.
+// another thread: a transfer after about three seconds (rejected when aborted first), an administration shortly.
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -150,7 +150,7 @@ namespace BBS.BAXI
                 string stanAuth = Interlocked.Increment(ref stan).ToString();
                 Print("Type " + (char)args.Type1 + " Amount " + args.Amount1 + " Ref " + stanAuth);
                 OnLocalMode?.Invoke(this, new LocalModeEventArgs { Result = 0, TotalAmount = args.Amount1, StanAuth = stanAuth });
-            }, null, 1000, true);
+            }, null, 3000, true);
             return Accept();
         }
 
